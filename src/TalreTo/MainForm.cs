@@ -113,6 +113,7 @@ namespace TalreTo
                     }
                 };
             }
+            GuardManager.Signatures = config.SecuritySignatures;
 
             antiCheatTimer = new Timer { Interval = 3000 };
             antiCheatTimer.Tick += AntiCheatTimerTick;
