@@ -1629,7 +1629,7 @@ namespace TalreTo
         /// Forces TLS 1.2 process-wide before each client is created. The timeout applies to both
         /// connect and read/write.
         /// </summary>
-        static WebClient NewWebClient(int timeoutMs = 30000)
+        internal static WebClient NewWebClient(int timeoutMs = 30000)
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             return new TimeoutWebClient(timeoutMs) { Encoding = Encoding.UTF8, Headers = { [HttpRequestHeader.UserAgent] = "AlvoNexLauncher/1.0" } };

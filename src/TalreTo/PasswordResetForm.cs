@@ -111,8 +111,7 @@ namespace TalreTo
         {
             try
             {
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                using (var client = new TimeoutWebClient { Encoding = Encoding.UTF8 })
+                using (WebClient client = MainForm.NewWebClient())
                 {
                     client.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
                     ApiResponse response = json.Deserialize<ApiResponse>(client.UploadString(resetUrl, "POST", payload));
@@ -140,16 +139,5 @@ namespace TalreTo
         }
 
         static ApiResponse Failure(string message) { return new ApiResponse { Success = false, Message = message }; }
-
-        sealed class TimeoutWebClient : WebClient
-        {
-            protected override WebRequest GetWebRequest(Uri address)
-            {
-                WebRequest request = base.GetWebRequest(address);
-                request.Timeout = 30000;
-                if (request is HttpWebRequest http) http.ReadWriteTimeout = 30000;
-                return request;
-            }
-        }
     }
 }

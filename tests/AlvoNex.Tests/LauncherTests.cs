@@ -475,5 +475,84 @@ namespace AlvoNex.Tests
             Assert.StartsWith("False|2026.12.2.1|Не удалось проверить обновление лаунчера", outcomes[3]);
             Assert.False(File.Exists(record));
         }
+
+        [Fact]
+        public void Register_LoadsDocumentsRegistersAndTheNewAccountSignsIn()
+        {
+            var accounts = new Dictionary<string, string>();
+            string sha = BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("text"))).Replace("-", "").ToLowerInvariant();
+            using (var portal = new TestPortal(false, request =>
+            {
+                if (request.Path == "/legal/manifest.json")
+                    return Reply(new { ready = true, version = "2026-12-01.1", documents = new[] { "agreement", "rules", "offer", "privacy" }.Select(id =>
+                        new { id, version = "2026-12-01.1", sha256 = sha, archiveUrl = "/legal/revisions/2026-12-01.1/" + id + ".md" }) });
+                var body = Body(request);
+                if (request.Path == "/register") { accounts[(string)body["login"]] = (string)body["password"]; return Reply(new { Success = true }); }
+                string password;
+                return accounts.TryGetValue((string)body["login"], out password) && password == (string)body["password"]
+                    ? Reply(new { Success = true, Token = "t", ClientMode = "standard" }) : Reply(new { Success = false }, 401);
+            }))
+            {
+                System.Net.IWebProxy original = System.Net.WebRequest.DefaultWebProxy;
+                try
+                {
+                    MainForm form = Open(new LauncherConfig { AuthUrl = portal.Url + "/login", RegistrationApiUrl = portal.Url + "/register" });
+                    System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("http://localhost:1", true);
+                    Call(form, "RegisterClicked", null, EventArgs.Empty);
+                    Wait(() => Notice(form) != "");
+                    Assert.Equal("Не удалось загрузить действующие правила и оферту. Проверьте подключение и повторите попытку", Notice(form));
+
+                    // The fixed documents host reaches this portal through the proxy's CONNECT.
+                    System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy(portal.Url, true);
+                    string version = null;
+                    Drive<RegistrationForm>(dialog =>
+                    {
+                        version = dialog.LegalVersion;
+                        var boxes = All(dialog).OfType<RoundTextBox>().ToArray();
+                        boxes[0].Text = "hero_01"; boxes[1].Text = "hero@example.com"; boxes[2].Text = boxes[3].Text = "secret123";
+                        All(dialog).OfType<CheckBox>().Single().Checked = true;
+                        ButtonOf(dialog, "ЗАРЕГИСТРИРОВАТЬСЯ").PerformClick();
+                        return true;
+                    });
+                    Call(form, "RegisterClicked", null, EventArgs.Empty);
+                    Wait(() => ((Label)Get(form, "registrationNotice")).Visible);
+                    Assert.Equal("2026-12-01.1", version);
+                    var registration = Body(portal.Requests.Last());
+                    Assert.Equal("2026-12-01.1", ((Dictionary<string, object>)registration["legal"])["version"]);
+
+                    ((RoundTextBox)Get(form, "loginBox")).Text = "hero_01";
+                    ((RoundTextBox)Get(form, "passwordBox")).Text = "secret123";
+                    Assert.True(Run<bool>(Call(form, "LoginCurrentCredentials")));
+                }
+                finally { System.Net.WebRequest.DefaultWebProxy = original; }
+            }
+        }
+
+        [Fact]
+        public void PasswordReset_SavesTheAccountWithTheNewPassword()
+        {
+            using (var portal = new TestPortal(false, request =>
+                Reply(new { Success = !Body(request).ContainsKey("code") || (string)Body(request)["code"] == "654321" })))
+            {
+                MainForm form = Open(new LauncherConfig { PasswordResetApiUrl = portal.Url + "/reset" });
+                Drive<PasswordResetForm>(dialog =>
+                {
+                    var boxes = All(dialog).OfType<RoundTextBox>().ToArray();
+                    Button submit = All(dialog).OfType<Button>().FirstOrDefault(b => b.Enabled && (b.Text == "ОТПРАВИТЬ КОД" || b.Text == "СМЕНИТЬ ПАРОЛЬ"));
+                    if (submit == null) return false;
+                    if (submit.Text == "ОТПРАВИТЬ КОД") { boxes[0].Text = "player"; submit.PerformClick(); return false; }
+                    boxes[1].Text = "654321"; boxes[2].Text = boxes[3].Text = "newpass99";
+                    submit.PerformClick();
+                    return true;
+                });
+                Call(form, "ForgotPasswordClicked", null, EventArgs.Empty);
+                Assert.Equal(2, portal.Requests.Count);
+                Assert.Equal("Пароль изменён. Аккаунт сохранён в лаунчере", Notice(form));
+                SavedAccount saved = Settings.Accounts.Single();
+                Assert.Equal("player", saved.Login);
+                Assert.Equal("newpass99", Encoding.UTF8.GetString(ProtectedData.Unprotect(
+                    Convert.FromBase64String(saved.ProtectedPassword), null, DataProtectionScope.CurrentUser)));
+            }
+        }
     }
 }
