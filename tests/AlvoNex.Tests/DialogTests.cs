@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using TalreTo;
@@ -55,31 +50,12 @@ namespace AlvoNex.Tests
         }
 
         [Fact]
-        public void PasswordResetSetsPasswordWithPortalCode()
-        {
-            using (var portal = new Portal())
-            using (var form = new PasswordResetForm(portal.Url))
-            {
-                RequestCode(form, portal);
-                Fill(form, null, "123456", "newsecret1", "newsecret1");
-                Click(form, "СМЕНИТЬ ПАРОЛЬ");
-                PumpUntil(() => form.DialogResult == DialogResult.OK);
-                Assert.Equal("hero", form.ChangedLogin);
-                Assert.Equal("newsecret1", form.NewPassword);
-                Assert.Equal(2, portal.Requests.Count);
-                Assert.Equal(new[] { "login" }, portal.Requests[0].Keys);
-                Assert.Equal(new object[] { "hero", "123456", "newsecret1" },
-                    new[] { portal.Requests[1]["login"], portal.Requests[1]["code"], portal.Requests[1]["password"] });
-            }
-        }
-
-        [Fact]
         public void PasswordResetShowsPortalRefusalAndStaysOpen()
         {
-            using (var portal = new Portal())
+            using (var portal = ResetPortal())
             using (var form = new PasswordResetForm(portal.Url))
             {
-                RequestCode(form, portal);
+                RequestCode(form);
                 Fill(form, null, "000000", "newsecret1", "newsecret1");
                 Click(form, "СМЕНИТЬ ПАРОЛЬ");
                 PumpUntil(() => Says(form, "Неверный код."));
@@ -92,7 +68,7 @@ namespace AlvoNex.Tests
         [Fact]
         public void PasswordResetShowsMessageOfHttpError()
         {
-            using (var portal = new Portal())
+            using (var portal = ResetPortal())
             using (var form = new PasswordResetForm(portal.Url))
             {
                 AskForCode(form, "ghost");
@@ -101,7 +77,7 @@ namespace AlvoNex.Tests
             }
         }
 
-        static void RequestCode(PasswordResetForm form, Portal portal)
+        static void RequestCode(PasswordResetForm form)
         {
             AskForCode(form, "hero");
             PumpUntil(() => Button(form, "СМЕНИТЬ ПАРОЛЬ")?.Enabled == true);
@@ -141,45 +117,18 @@ namespace AlvoNex.Tests
 
         // The portal's password-reset endpoint: a login alone asks for a code, the right code sets the
         // password; the unknown login "ghost" gets an HTTP error with a message.
-        sealed class Portal : IDisposable
+        static TestPortal ResetPortal()
         {
-            readonly HttpListener listener = new HttpListener();
-            public readonly List<Dictionary<string, object>> Requests = new List<Dictionary<string, object>>();
-            public readonly string Url;
-
-            public Portal()
+            var json = new JavaScriptSerializer();
+            return new TestPortal(false, request =>
             {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/api/v1/account/password-reset/";
-                probe.Stop();
-                listener.Prefixes.Add(Url);
-                listener.Start();
-                Task.Run(() => Serve());
-            }
-
-            void Serve()
-            {
-                var json = new JavaScriptSerializer();
-                while (true)
-                {
-                    HttpListenerContext context;
-                    try { context = listener.GetContext(); } catch { return; }
-                    var request = json.Deserialize<Dictionary<string, object>>(new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd());
-                    lock (Requests) Requests.Add(request);
-                    context.Response.StatusCode = Equals(request["login"], "ghost") ? 404 : 200;
-                    object answer = context.Response.StatusCode == 404 ? new { Success = false, Message = "Аккаунт не найден." }
-                        : !request.ContainsKey("code") ? new { Success = true, Message = "Код отправлен на почту." }
-                        : Equals(request["code"], "123456") ? new { Success = true, Message = "Пароль изменён." }
-                        : new { Success = false, Message = "Неверный код." };
-                    byte[] body = Encoding.UTF8.GetBytes(json.Serialize(answer));
-                    context.Response.ContentType = "application/json; charset=utf-8";
-                    context.Response.OutputStream.Write(body, 0, body.Length);
-                    context.Response.Close();
-                }
-            }
-
-            public void Dispose() { listener.Close(); }
+                var body = json.Deserialize<Dictionary<string, object>>(request.Body);
+                object answer = Equals(body["login"], "ghost") ? new { Success = false, Message = "Аккаунт не найден." }
+                    : !body.ContainsKey("code") ? new { Success = true, Message = "Код отправлен на почту." }
+                    : Equals(body["code"], "123456") ? new { Success = true, Message = "Пароль изменён." }
+                    : new { Success = false, Message = "Неверный код." };
+                return new TestPortal.Reply { Status = Equals(body["login"], "ghost") ? 404 : 200, Body = json.Serialize(answer) };
+            });
         }
     }
 }

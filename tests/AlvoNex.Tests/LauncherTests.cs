@@ -546,7 +546,8 @@ namespace AlvoNex.Tests
                     return true;
                 });
                 Call(form, "ForgotPasswordClicked", null, EventArgs.Empty);
-                Assert.Equal(2, portal.Requests.Count);
+                Assert.Equal(new[] { "login" }, Body(portal.Requests[0]).Keys);
+                Assert.Equal(new object[] { "player", "654321", "newpass99" }, Body(portal.Requests[1]).Values);
                 Assert.Equal("Пароль изменён. Аккаунт сохранён в лаунчере", Notice(form));
                 SavedAccount saved = Settings.Accounts.Single();
                 Assert.Equal("player", saved.Login);
