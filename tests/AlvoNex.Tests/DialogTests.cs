@@ -9,8 +9,8 @@ using Xunit;
 
 namespace AlvoNex.Tests
 {
-    // The forms are shown (not modal) and driven through their own buttons; async work is
-    // awaited by pumping the message queue.
+    // The forms are shown (not modal) on the tests' UI thread and driven through their own buttons;
+    // async work is awaited by pumping the message queue.
     public class DialogTests
     {
         [Theory]
@@ -22,59 +22,71 @@ namespace AlvoNex.Tests
         [InlineData("hero_01", "hero@example.com", "secret123", "secret123", false, "Примите правила и соглашение")]
         public void RegistrationStaysOpenAndSaysWhy(string login, string email, string password, string repeat, bool accepted, string reason)
         {
-            using (var form = new RegistrationForm("2025-12-01.3"))
+            UiThread.Run(() =>
             {
-                form.Show();
-                Fill(form, login, email, password, repeat);
-                form.Controls.OfType<CheckBox>().Single().Checked = accepted;
-                Click(form, "ЗАРЕГИСТРИРОВАТЬСЯ");
-                Assert.True(form.Visible);
-                Assert.Equal(DialogResult.None, form.DialogResult);
-                Assert.True(Says(form, reason), reason);
-            }
+                using (var form = new RegistrationForm("2025-12-01.3"))
+                {
+                    form.Show();
+                    Fill(form, login, email, password, repeat);
+                    form.Controls.OfType<CheckBox>().Single().Checked = accepted;
+                    Click(form, "ЗАРЕГИСТРИРОВАТЬСЯ");
+                    Assert.True(form.Visible);
+                    Assert.Equal(DialogResult.None, form.DialogResult);
+                    Assert.True(Says(form, reason), reason);
+                }
+            });
         }
 
         [Fact]
         public void RegistrationAcceptsValidForm()
         {
-            using (var form = new RegistrationForm("2025-12-01.3"))
+            UiThread.Run(() =>
             {
-                form.Show();
-                Fill(form, " hero_01 ", "hero@example.com", "secret123", "secret123");
-                form.Controls.OfType<CheckBox>().Single().Checked = true;
-                Click(form, "ЗАРЕГИСТРИРОВАТЬСЯ");
-                Assert.Equal(DialogResult.OK, form.DialogResult);
-                Assert.Equal(new object[] { "hero_01", "hero@example.com", "secret123", true, "2025-12-01.3" },
-                    new object[] { form.Login, form.Email, form.Password, form.LegalAccepted, form.LegalVersion });
-            }
+                using (var form = new RegistrationForm("2025-12-01.3"))
+                {
+                    form.Show();
+                    Fill(form, " hero_01 ", "hero@example.com", "secret123", "secret123");
+                    form.Controls.OfType<CheckBox>().Single().Checked = true;
+                    Click(form, "ЗАРЕГИСТРИРОВАТЬСЯ");
+                    Assert.Equal(DialogResult.OK, form.DialogResult);
+                    Assert.Equal(new object[] { "hero_01", "hero@example.com", "secret123", true, "2025-12-01.3" },
+                        new object[] { form.Login, form.Email, form.Password, form.LegalAccepted, form.LegalVersion });
+                }
+            });
         }
 
         [Fact]
         public void PasswordResetShowsPortalRefusalAndStaysOpen()
         {
-            using (var portal = ResetPortal())
-            using (var form = new PasswordResetForm(portal.Url))
+            UiThread.Run(() =>
             {
-                RequestCode(form);
-                Fill(form, null, "000000", "newsecret1", "newsecret1");
-                Click(form, "СМЕНИТЬ ПАРОЛЬ");
-                PumpUntil(() => Says(form, "Неверный код."));
-                Assert.True(form.Visible);
-                Assert.Equal(DialogResult.None, form.DialogResult);
-                Assert.Null(form.NewPassword);
-            }
+                using (var portal = ResetPortal())
+                using (var form = new PasswordResetForm(portal.Url))
+                {
+                    RequestCode(form);
+                    Fill(form, null, "000000", "newsecret1", "newsecret1");
+                    Click(form, "СМЕНИТЬ ПАРОЛЬ");
+                    PumpUntil(() => Says(form, "Неверный код."));
+                    Assert.True(form.Visible);
+                    Assert.Equal(DialogResult.None, form.DialogResult);
+                    Assert.Null(form.NewPassword);
+                }
+            });
         }
 
         [Fact]
         public void PasswordResetShowsMessageOfHttpError()
         {
-            using (var portal = ResetPortal())
-            using (var form = new PasswordResetForm(portal.Url))
+            UiThread.Run(() =>
             {
-                AskForCode(form, "ghost");
-                PumpUntil(() => Says(form, "Аккаунт не найден."));
-                Assert.True(Button(form, "ОТПРАВИТЬ КОД").Enabled);
-            }
+                using (var portal = ResetPortal())
+                using (var form = new PasswordResetForm(portal.Url))
+                {
+                    AskForCode(form, "ghost");
+                    PumpUntil(() => Says(form, "Аккаунт не найден."));
+                    Assert.True(Button(form, "ОТПРАВИТЬ КОД").Enabled);
+                }
+            });
         }
 
         static void RequestCode(PasswordResetForm form)
@@ -86,8 +98,6 @@ namespace AlvoNex.Tests
 
         static void AskForCode(PasswordResetForm form, string login)
         {
-            // The continuation of the form's await must come back to this thread, as under Application.Run.
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             form.Show();
             Fill(form, login);
             Click(form, "ОТПРАВИТЬ КОД");

@@ -33,12 +33,14 @@ namespace AlvoNex.Tests
         {
             Directory.CreateDirectory(root);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         }
 
         public void Dispose()
         {
-            foreach (Form form in forms) if (!form.IsDisposed) { Set(form, "allowFullExit", true); form.Close(); form.Dispose(); }
+            UiThread.Run(() =>
+            {
+                foreach (Form form in forms) if (!form.IsDisposed) { Set(form, "allowFullExit", true); form.Close(); form.Dispose(); }
+            });
             Environment.CurrentDirectory = originalDirectory;
             try { Directory.Delete(root, true); } catch (IOException) { }
         }
@@ -165,239 +167,266 @@ namespace AlvoNex.Tests
         [Fact]
         public void Start_ShowsLoginOrAccounts_AndHidesToTray()
         {
-            MainForm form = Open(new LauncherConfig());
-            Assert.Equal("ВОЙТИ", PlayText(form));
-            form.Close();
-            Assert.False(form.Visible);
-            Assert.False(form.IsDisposed);
-            Assert.True((bool)Get(form, "trayHintShown"));
-            var menu = ((NotifyIcon)Get(form, "trayIcon")).ContextMenuStrip;
-            menu.Items.Cast<ToolStripItem>().First(i => i.Text == "Открыть").PerformClick();
-            Assert.True(form.Visible);
-            menu.Items.Cast<ToolStripItem>().First(i => i.Text == "Выход").PerformClick();
-            Assert.True(form.IsDisposed);
+            UiThread.Run(() =>
+            {
+                MainForm form = Open(new LauncherConfig());
+                Assert.Equal("ВОЙТИ", PlayText(form));
+                form.Close();
+                Assert.False(form.Visible);
+                Assert.False(form.IsDisposed);
+                Assert.True((bool)Get(form, "trayHintShown"));
+                var menu = ((NotifyIcon)Get(form, "trayIcon")).ContextMenuStrip;
+                menu.Items.Cast<ToolStripItem>().First(i => i.Text == "Открыть").PerformClick();
+                Assert.True(form.Visible);
+                menu.Items.Cast<ToolStripItem>().First(i => i.Text == "Выход").PerformClick();
+                Assert.True(form.IsDisposed);
 
-            SaveSettings("player");
-            Assert.Equal("НАЧАТЬ ИГРУ", PlayText(Open(new LauncherConfig())));
+                SaveSettings("player");
+                Assert.Equal("НАЧАТЬ ИГРУ", PlayText(Open(new LauncherConfig())));
+            });
         }
 
         [Fact]
         public void SignIn_RefusesEmptyAndWrong_SavesProtectedAccountOnSuccess()
         {
-            using (var portal = new TestPortal(false, SignIn))
+            UiThread.Run(() =>
             {
-                MainForm form = Open(new LauncherConfig { AuthUrl = portal.Url + "/api/v1/auth/login" });
-                Assert.False(Run<bool>(Call(form, "LoginCurrentCredentials")));
-                Assert.Equal("Введите логин и пароль", Notice(form));
-                Assert.Empty(portal.Requests);
+                using (var portal = new TestPortal(false, SignIn))
+                {
+                    MainForm form = Open(new LauncherConfig { AuthUrl = portal.Url + "/api/v1/auth/login" });
+                    Assert.False(Run<bool>(Call(form, "LoginCurrentCredentials")));
+                    Assert.Equal("Введите логин и пароль", Notice(form));
+                    Assert.Empty(portal.Requests);
 
-                ((RoundTextBox)Get(form, "loginBox")).Text = "player";
-                ((RoundTextBox)Get(form, "passwordBox")).Text = "wrong";
-                Assert.False(Run<bool>(Call(form, "LoginCurrentCredentials")));
-                Assert.Equal("Неверный логин или пароль", Notice(form));
-                Assert.False(File.Exists(SettingsPath));
+                    ((RoundTextBox)Get(form, "loginBox")).Text = "player";
+                    ((RoundTextBox)Get(form, "passwordBox")).Text = "wrong";
+                    Assert.False(Run<bool>(Call(form, "LoginCurrentCredentials")));
+                    Assert.Equal("Неверный логин или пароль", Notice(form));
+                    Assert.False(File.Exists(SettingsPath));
 
-                ((RoundTextBox)Get(form, "passwordBox")).Text = "secret1";
-                Assert.True(Run<bool>(Call(form, "LoginCurrentCredentials")));
-                Assert.Equal("Выполнен вход: player", Text(form, "statusLabel"));
-                Assert.Equal("НАЧАТЬ ИГРУ", PlayText(form));
-                SavedAccount saved = Settings.Accounts.Single();
-                Assert.Equal("secret1", Encoding.UTF8.GetString(ProtectedData.Unprotect(
-                    Convert.FromBase64String(saved.ProtectedPassword), null, DataProtectionScope.CurrentUser)));
-                Assert.All(portal.Requests, r => Assert.True(Body(r).ContainsKey("hardware")));
-            }
+                    ((RoundTextBox)Get(form, "passwordBox")).Text = "secret1";
+                    Assert.True(Run<bool>(Call(form, "LoginCurrentCredentials")));
+                    Assert.Equal("Выполнен вход: player", Text(form, "statusLabel"));
+                    Assert.Equal("НАЧАТЬ ИГРУ", PlayText(form));
+                    SavedAccount saved = Settings.Accounts.Single();
+                    Assert.Equal("secret1", Encoding.UTF8.GetString(ProtectedData.Unprotect(
+                        Convert.FromBase64String(saved.ProtectedPassword), null, DataProtectionScope.CurrentUser)));
+                    Assert.All(portal.Requests, r => Assert.True(Body(r).ContainsKey("hardware")));
+                }
+            });
         }
 
         [Fact]
         public void AdminSignIn_ConfirmsNewAddressWithSixDigitCode()
         {
-            int challenges = 0;
-            using (var portal = new TestPortal(false, request =>
+            UiThread.Run(() =>
             {
-                var body = Body(request);
-                if ((string)body["ipCode"] == "123456" && (string)body["ipRequestId"] == "r2")
-                    return Reply(new { Success = true, Token = "admin-token", ClientMode = "admin" });
-                challenges++;
-                return Reply(new { Success = false, RequiresIpConfirmation = true, IpRequestId = "r" + challenges, Message = "Код отправлен" });
-            }))
-            {
-                MainForm form = Open(new LauncherConfig { AuthUrl = portal.Url });
-                ((RoundTextBox)Get(form, "loginBox")).Text = "admin";
-                ((RoundTextBox)Get(form, "passwordBox")).Text = "secret1";
-                string refused = null;
-                int step = 0;
-                Drive<AdminIpConfirmationForm>(dialog =>
+                int challenges = 0;
+                using (var portal = new TestPortal(false, request =>
                 {
-                    var code = (RoundTextBox)Get(dialog, "codeBox");
-                    if (!code.Enabled) return false;
-                    if (step == 0) { code.Text = "12ab56"; ButtonOf(dialog, "ПОДТВЕРДИТЬ И ВОЙТИ").PerformClick(); refused = ((Label)Get(dialog, "status")).Text; }
-                    else if (step == 1) ButtonOf(dialog, "ОТПРАВИТЬ ЕЩЁ РАЗ").PerformClick();
-                    else if (step == 2 && portal.Requests.Count == 2) { code.Text = "123456"; ButtonOf(dialog, "ПОДТВЕРДИТЬ И ВОЙТИ").PerformClick(); return true; }
-                    else return false;
-                    step++;
-                    return false;
-                });
-                Assert.True(Run<bool>(Call(form, "LoginCurrentCredentials")));
-                Assert.Equal("Введите шестизначный код из письма.", refused);
-                Assert.Equal(3, portal.Requests.Count);
-                Assert.Equal(true, Body(portal.Requests[1])["resendIpCode"]);
-                Assert.Equal("Выполнен вход: admin", Text(form, "statusLabel"));
-            }
+                    var body = Body(request);
+                    if ((string)body["ipCode"] == "123456" && (string)body["ipRequestId"] == "r2")
+                        return Reply(new { Success = true, Token = "admin-token", ClientMode = "admin" });
+                    challenges++;
+                    return Reply(new { Success = false, RequiresIpConfirmation = true, IpRequestId = "r" + challenges, Message = "Код отправлен" });
+                }))
+                {
+                    MainForm form = Open(new LauncherConfig { AuthUrl = portal.Url });
+                    ((RoundTextBox)Get(form, "loginBox")).Text = "admin";
+                    ((RoundTextBox)Get(form, "passwordBox")).Text = "secret1";
+                    string refused = null;
+                    int step = 0;
+                    Drive<AdminIpConfirmationForm>(dialog =>
+                    {
+                        var code = (RoundTextBox)Get(dialog, "codeBox");
+                        if (!code.Enabled) return false;
+                        if (step == 0) { code.Text = "12ab56"; ButtonOf(dialog, "ПОДТВЕРДИТЬ И ВОЙТИ").PerformClick(); refused = ((Label)Get(dialog, "status")).Text; }
+                        else if (step == 1) ButtonOf(dialog, "ОТПРАВИТЬ ЕЩЁ РАЗ").PerformClick();
+                        else if (step == 2 && portal.Requests.Count == 2) { code.Text = "123456"; ButtonOf(dialog, "ПОДТВЕРДИТЬ И ВОЙТИ").PerformClick(); return true; }
+                        else return false;
+                        step++;
+                        return false;
+                    });
+                    Assert.True(Run<bool>(Call(form, "LoginCurrentCredentials")));
+                    Assert.Equal("Введите шестизначный код из письма.", refused);
+                    Assert.Equal(3, portal.Requests.Count);
+                    Assert.Equal(true, Body(portal.Requests[1])["resendIpCode"]);
+                    Assert.Equal("Выполнен вход: admin", Text(form, "statusLabel"));
+                }
+            });
         }
 
         [Fact]
         public void BlockedAccount_ShowsNoticeAndBlockDialogWithServerMessage()
         {
-            using (var portal = new TestPortal(false, request =>
-                Reply(new { Success = false, Code = "account_blocked", Message = "Заблокирован до 15.12.2026" }, 403)))
+            UiThread.Run(() =>
             {
-                MainForm form = Open(new LauncherConfig { AuthUrl = portal.Url });
-                ((RoundTextBox)Get(form, "loginBox")).Text = "player";
-                ((RoundTextBox)Get(form, "passwordBox")).Text = "secret1";
-                string shown = null;
-                Drive<AccountBlockDialog>(dialog =>
+                using (var portal = new TestPortal(false, request =>
+                    Reply(new { Success = false, Code = "account_blocked", Message = "Заблокирован до 15.12.2026" }, 403)))
                 {
-                    shown = string.Join("\n", All(dialog).Select(c => c.Text));
-                    dialog.DialogResult = DialogResult.OK;
-                    return true;
-                });
-                Assert.False(Run<bool>(Call(form, "LoginCurrentCredentials")));
-                Assert.Equal("Аккаунт заблокирован. Подробности указаны в окне блокировки", Notice(form));
-                Assert.Contains("Заблокирован до 15.12.2026", shown);
-                Assert.Contains("player", shown);
-            }
+                    MainForm form = Open(new LauncherConfig { AuthUrl = portal.Url });
+                    ((RoundTextBox)Get(form, "loginBox")).Text = "player";
+                    ((RoundTextBox)Get(form, "passwordBox")).Text = "secret1";
+                    string shown = null;
+                    Drive<AccountBlockDialog>(dialog =>
+                    {
+                        shown = string.Join("\n", All(dialog).Select(c => c.Text));
+                        dialog.DialogResult = DialogResult.OK;
+                        return true;
+                    });
+                    Assert.False(Run<bool>(Call(form, "LoginCurrentCredentials")));
+                    Assert.Equal("Аккаунт заблокирован. Подробности указаны в окне блокировки", Notice(form));
+                    Assert.Contains("Заблокирован до 15.12.2026", shown);
+                    Assert.Contains("player", shown);
+                }
+            });
         }
 
         [Fact]
         public void SavedAccounts_SwitchRemoveAddAndGoBack()
         {
-            SaveSettings("first", "second");
-            MainForm form = Open(new LauncherConfig());
-            var list = (BufferedListBox)Get(form, "accountBox");
-            list.SelectedIndex = 1;
-            Assert.Equal("second", Settings.ActiveLogin);
-            Assert.Equal("Активный аккаунт: second", Text(form, "statusLabel"));
+            UiThread.Run(() =>
+            {
+                SaveSettings("first", "second");
+                MainForm form = Open(new LauncherConfig());
+                var list = (BufferedListBox)Get(form, "accountBox");
+                list.SelectedIndex = 1;
+                Assert.Equal("second", Settings.ActiveLogin);
+                Assert.Equal("Активный аккаунт: second", Text(form, "statusLabel"));
 
-            Drive<AccountRemovalDialog>(dialog => { ButtonOf(dialog, "УДАЛИТЬ").PerformClick(); return true; });
-            Call(form, "AccountBoxMouseClick", list, new MouseEventArgs(MouseButtons.Left, 1, list.ClientSize.Width - 10, 5, 0));
-            Assert.Equal(new[] { "second" }, Settings.Accounts.Select(a => a.Login));
-            Assert.Equal("second", Settings.ActiveLogin);
+                Drive<AccountRemovalDialog>(dialog => { ButtonOf(dialog, "УДАЛИТЬ").PerformClick(); return true; });
+                Call(form, "AccountBoxMouseClick", list, new MouseEventArgs(MouseButtons.Left, 1, list.ClientSize.Width - 10, 5, 0));
+                Assert.Equal(new[] { "second" }, Settings.Accounts.Select(a => a.Login));
+                Assert.Equal("second", Settings.ActiveLogin);
 
-            ((Button)Get(form, "addAccountButton")).PerformClick();
-            Assert.Equal("ВОЙТИ", PlayText(form));
-            ((Button)Get(form, "backToAccountsButton")).PerformClick();
-            Assert.Equal("НАЧАТЬ ИГРУ", PlayText(form));
+                ((Button)Get(form, "addAccountButton")).PerformClick();
+                Assert.Equal("ВОЙТИ", PlayText(form));
+                ((Button)Get(form, "backToAccountsButton")).PerformClick();
+                Assert.Equal("НАЧАТЬ ИГРУ", PlayText(form));
+            });
         }
 
         [Fact]
         public void GameFolder_ChosenFolderGetsAlvoNexSubfolderAndIsSaved()
         {
-            string parent = Directory.CreateDirectory(Path.Combine(root, "Games")).FullName;
-            MainForm form = Open(new LauncherConfig { ManifestUrl = "https://localhost:1/client/manifest.json" });
-            var button = (Button)Get(form, "directoryButton");
-            Assert.Equal("УСТАНОВИТЬ ИГРУ", button.Text);
-            Drive<Form>(dialog =>
+            UiThread.Run(() =>
             {
-                var owner = dialog.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog) as FolderBrowserDialog;
-                if (owner == null) return false;
-                owner.SelectedPath = parent;
-                dialog.DialogResult = DialogResult.OK;
-                return true;
-            });
-            button.PerformClick();
-            string installed = Path.Combine(parent, "AlvoNex");
-            Assert.True(Directory.Exists(installed));
-            Assert.Equal(installed, Settings.GameDirectory);
+                string parent = Directory.CreateDirectory(Path.Combine(root, "Games")).FullName;
+                MainForm form = Open(new LauncherConfig { ManifestUrl = "https://localhost:1/client/manifest.json" });
+                var button = (Button)Get(form, "directoryButton");
+                Assert.Equal("УСТАНОВИТЬ ИГРУ", button.Text);
+                Drive<Form>(dialog =>
+                {
+                    var owner = dialog.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog) as FolderBrowserDialog;
+                    if (owner == null) return false;
+                    owner.SelectedPath = parent;
+                    dialog.DialogResult = DialogResult.OK;
+                    return true;
+                });
+                button.PerformClick();
+                string installed = Path.Combine(parent, "AlvoNex");
+                Assert.True(Directory.Exists(installed));
+                Assert.Equal(installed, Settings.GameDirectory);
 
-            File.WriteAllText(Path.Combine(installed, "R2ClientRU.exe"), "client");
-            Drive<Form>(dialog =>
-            {
-                var owner = dialog.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog) as FolderBrowserDialog;
-                if (owner == null) return false;
-                owner.SelectedPath = installed;
-                dialog.DialogResult = DialogResult.OK;
-                return true;
+                File.WriteAllText(Path.Combine(installed, "R2ClientRU.exe"), "client");
+                Drive<Form>(dialog =>
+                {
+                    var owner = dialog.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog) as FolderBrowserDialog;
+                    if (owner == null) return false;
+                    owner.SelectedPath = installed;
+                    dialog.DialogResult = DialogResult.OK;
+                    return true;
+                });
+                button.PerformClick();
+                Assert.Equal(installed, Settings.GameDirectory);
+                Assert.Equal("ПАПКА ИГРЫ", button.Text);
             });
-            button.PerformClick();
-            Assert.Equal(installed, Settings.GameDirectory);
-            Assert.Equal("ПАПКА ИГРЫ", button.Text);
         }
 
         [Fact]
         public void Options_StartsOptionsToolInGameFolder_OrSaysItIsMissing()
         {
-            string game = Directory.CreateDirectory(Path.Combine(root, "game")).FullName;
-            MainForm form = Open(new LauncherConfig { GameDirectory = game, ManifestUrl = "https://localhost:1/client/manifest.json" });
-            Func<string> message = CatchMessageBox();
-            ((Button)Get(form, "optionsButton")).PerformClick();
-            Wait(() => message() != null);
-            Assert.StartsWith("В папке игры отсутствует R2OptionRU.exe", message());
+            UiThread.Run(() =>
+            {
+                string game = Directory.CreateDirectory(Path.Combine(root, "game")).FullName;
+                MainForm form = Open(new LauncherConfig { GameDirectory = game, ManifestUrl = "https://localhost:1/client/manifest.json" });
+                Func<string> message = CatchMessageBox();
+                ((Button)Get(form, "optionsButton")).PerformClick();
+                Wait(() => message() != null);
+                Assert.StartsWith("В папке игры отсутствует R2OptionRU.exe", message());
 
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "R2ClientRU.exe"), Path.Combine(game, "R2OptionRU.exe"));
-            ((Button)Get(form, "optionsButton")).PerformClick();
-            string record = Path.Combine(game, "R2OptionRU.exe.started.txt");
-            Wait(() => File.Exists(record) && File.ReadAllText(record).Contains(game));
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "R2ClientRU.exe"), Path.Combine(game, "R2OptionRU.exe"));
+                ((Button)Get(form, "optionsButton")).PerformClick();
+                string record = Path.Combine(game, "R2OptionRU.exe.started.txt");
+                Wait(() => File.Exists(record) && File.ReadAllText(record).Contains(game));
+            });
         }
 
         [Fact]
         public void Launch_SignsInChecksFilesInstallsBridgeAndStopsAtGuardHere()
         {
-            string game = Directory.CreateDirectory(Path.Combine(root, "game")).FullName;
-            byte[] client = Encoding.ASCII.GetBytes("stand-in client");
-            string hash = BitConverter.ToString(SHA256.Create().ComputeHash(client)).Replace("-", "");
-            File.WriteAllText(Path.Combine(root, "PorteAuthForClient.dll"), "new bridge");
-            File.WriteAllText(Path.Combine(game, "PorteAuthForClient.dll"), "old bridge");
-            SaveSettings("player");
-            using (var portal = new TestPortal(false, request =>
+            UiThread.Run(() =>
             {
-                if (request.Path == "/client/manifest.json")
-                    return Reply(new { Version = "20261214-093000", BaseUrl = "http://localhost:" + request.Headers["Host"].Split(':')[1] + "/files",
-                        Files = new[] { new { Path = "R2ClientRU.exe", Size = client.Length, Sha256 = hash } } });
-                if (request.Path == "/files/R2ClientRU.exe") return new TestPortal.Reply { Body = "stand-in client" };
-                return SignIn(request);
-            }))
-            {
-                MainForm form = Open(new LauncherConfig { AuthUrl = portal.Url + "/auth", ManifestUrl = portal.Url + "/client/manifest.json", GameDirectory = game });
-                Run(Call(form, "LaunchActiveAccount"));
-                Assert.Equal(2, portal.Requests.Count(r => r.Path == "/auth"));
-                Assert.Equal("stand-in client", File.ReadAllText(Path.Combine(game, "R2ClientRU.exe")));
-                Assert.Equal("20261214-093000", Settings.ClientVersion);
-                Assert.Equal("new bridge", File.ReadAllText(Path.Combine(game, "PorteAuthForClient.dll")));
-                Assert.Equal("old bridge", File.ReadAllText(Path.Combine(game, "PorteAuthForClient.dll.legacy-backup")));
-                Assert.StartsWith("Не удалось запустить защиту AlvoNex Guard", Notice(form));
-            }
+                string game = Directory.CreateDirectory(Path.Combine(root, "game")).FullName;
+                byte[] client = Encoding.ASCII.GetBytes("stand-in client");
+                string hash = BitConverter.ToString(SHA256.Create().ComputeHash(client)).Replace("-", "");
+                File.WriteAllText(Path.Combine(root, "PorteAuthForClient.dll"), "new bridge");
+                File.WriteAllText(Path.Combine(game, "PorteAuthForClient.dll"), "old bridge");
+                SaveSettings("player");
+                using (var portal = new TestPortal(false, request =>
+                {
+                    if (request.Path == "/client/manifest.json")
+                        return Reply(new { Version = "20261214-093000", BaseUrl = "http://localhost:" + request.Headers["Host"].Split(':')[1] + "/files",
+                            Files = new[] { new { Path = "R2ClientRU.exe", Size = client.Length, Sha256 = hash } } });
+                    if (request.Path == "/files/R2ClientRU.exe") return new TestPortal.Reply { Body = "stand-in client" };
+                    return SignIn(request);
+                }))
+                {
+                    MainForm form = Open(new LauncherConfig { AuthUrl = portal.Url + "/auth", ManifestUrl = portal.Url + "/client/manifest.json", GameDirectory = game });
+                    Run(Call(form, "LaunchActiveAccount"));
+                    Assert.Equal(2, portal.Requests.Count(r => r.Path == "/auth"));
+                    Assert.Equal("stand-in client", File.ReadAllText(Path.Combine(game, "R2ClientRU.exe")));
+                    Assert.Equal("20261214-093000", Settings.ClientVersion);
+                    Assert.Equal("new bridge", File.ReadAllText(Path.Combine(game, "PorteAuthForClient.dll")));
+                    Assert.Equal("old bridge", File.ReadAllText(Path.Combine(game, "PorteAuthForClient.dll.legacy-backup")));
+                    Assert.StartsWith("Не удалось запустить защиту AlvoNex Guard", Notice(form));
+                }
+            });
         }
 
         [Fact]
         public void AntiCheat_ReportsProgramReceiptAcknowledgesAndEndsClient()
         {
-            Environment.CurrentDirectory = root;
-            using (var portal = new TestPortal(true, request => Reply(new { Success = request.Path == "/api/v1/anticheat/report-program" })))
-            using (Process client = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false }))
+            UiThread.Run(() =>
             {
-                MainForm form = Open(new LauncherConfig { AuthUrl = portal.Url + "/api/v1/auth/login", SecurityReportUrl = portal.Url + "/api/v1/anticheat/report" });
-                Type sessionType = typeof(MainForm).GetNestedType("LaunchedGameSession", BindingFlags.NonPublic);
-                object session = Activator.CreateInstance(sessionType, client, "token-1");
-                long started = (long)sessionType.GetProperty("Started").GetValue(session);
-                ((System.Collections.IList)Get(form, "launchedSessions")).Add(session);
-                var evidence = new ProgramEvidence
+                Environment.CurrentDirectory = root;
+                using (var portal = new TestPortal(true, request => Reply(new { Success = request.Path == "/api/v1/anticheat/report-program" })))
+                using (Process client = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false }))
                 {
-                    ProtectedPid = client.Id, ProtectedStartedTicks = started, OwnerPid = 4242, OwnerStartedTicks = started,
-                    ProcessPath = "/opt/tools/writer.exe", ProcessName = "writer.exe", ProcessHash = new string('A', 64),
-                    SignatureStatus = unchecked((int)0x800B0100), Decision = "Denied", Reason = "UNSIGNED_IMAGE",
-                    ObservedUtc = DateTime.UtcNow.ToString("o"), AccessMask = 0x38
-                };
-                Assert.True(ProgramEvidenceReceipt.Store(evidence));
-                Call(form, "AntiCheatTimerTick", null, EventArgs.Empty);
-                Wait(() => !(bool)Get(form, "antiCheatCheckRunning"));
-                var report = Body(portal.Requests.Single());
-                Assert.Equal("/api/v1/anticheat/report-program", portal.Requests.Single().Path);
-                Assert.Equal(new string('A', 64), report["processHash"]);
-                Assert.Equal("writer.exe", ((Dictionary<string, object>)report["program"])["ProcessName"]);
-                Assert.Null(ProgramEvidenceReceipt.Read(client.Id, started));
-                Assert.Equal("Аккаунт заблокирован на 24 часа.", Text(form, "statusLabel"));
-                Assert.True(client.WaitForExit(5000));
-            }
+                    MainForm form = Open(new LauncherConfig { AuthUrl = portal.Url + "/api/v1/auth/login", SecurityReportUrl = portal.Url + "/api/v1/anticheat/report" });
+                    Type sessionType = typeof(MainForm).GetNestedType("LaunchedGameSession", BindingFlags.NonPublic);
+                    object session = Activator.CreateInstance(sessionType, client, "token-1");
+                    long started = (long)sessionType.GetProperty("Started").GetValue(session);
+                    ((System.Collections.IList)Get(form, "launchedSessions")).Add(session);
+                    var evidence = new ProgramEvidence
+                    {
+                        ProtectedPid = client.Id, ProtectedStartedTicks = started, OwnerPid = 4242, OwnerStartedTicks = started,
+                        ProcessPath = "/opt/tools/writer.exe", ProcessName = "writer.exe", ProcessHash = new string('A', 64),
+                        SignatureStatus = unchecked((int)0x800B0100), Decision = "Denied", Reason = "UNSIGNED_IMAGE",
+                        ObservedUtc = DateTime.UtcNow.ToString("o"), AccessMask = 0x38
+                    };
+                    Assert.True(ProgramEvidenceReceipt.Store(evidence));
+                    Call(form, "AntiCheatTimerTick", null, EventArgs.Empty);
+                    Wait(() => !(bool)Get(form, "antiCheatCheckRunning"));
+                    var report = Body(portal.Requests.Single());
+                    Assert.Equal("/api/v1/anticheat/report-program", portal.Requests.Single().Path);
+                    Assert.Equal(new string('A', 64), report["processHash"]);
+                    Assert.Equal("writer.exe", ((Dictionary<string, object>)report["program"])["ProcessName"]);
+                    Assert.Null(ProgramEvidenceReceipt.Read(client.Id, started));
+                    Assert.Equal("Аккаунт заблокирован на 24 часа.", Text(form, "statusLabel"));
+                    Assert.True(client.WaitForExit(5000));
+                }
+            });
         }
 
         string ComSpecRecorder()
@@ -421,139 +450,151 @@ namespace AlvoNex.Tests
         [Fact]
         public void LauncherUpdate_OfferedBuildIsDownloadedCheckedAndSwappedByCmd()
         {
-            byte[] build = Encoding.ASCII.GetBytes("next launcher build");
-            string hash = BitConverter.ToString(SHA256.Create().ComputeHash(build)).Replace("-", "");
-            string record = ComSpecRecorder();
-            using (var portal = LauncherPortal(build, url => new { Version = "2026.12.1.1", Url = url + "/launcher/new.exe", Sha256 = hash, Message = "Исправления" }))
+            UiThread.Run(() =>
             {
-                MainForm form = Open(new LauncherConfig());
-                Set(form, "launcherUpdateCheckStarted", true);
-                Set(form, "config", new LauncherConfig { LauncherUpdateManifestUrl = portal.Url + "/launcher/manifest.json" });
-                Drive<LauncherUpdateDialog>(dialog => { dialog.DialogResult = DialogResult.OK; return true; });
-                Run(Call(form, "CheckLauncherUpdateAsync"));
-                Wait(() => File.Exists(record) && File.ReadAllText(record).Contains("start"));
-                string[] args = File.ReadAllLines(record);
-                string downloaded = args.First(a => a.EndsWith(".exe") && a.Contains("AlvoNex Launcher-"));
-                Assert.Equal("next launcher build", File.ReadAllText(downloaded));
-                Assert.Contains("move", args);
-                Assert.Contains(Application.ExecutablePath, args);
-                Assert.Equal("2026.12.1.1", Settings.LauncherVersion);
-                File.Delete(downloaded);
-            }
+                byte[] build = Encoding.ASCII.GetBytes("next launcher build");
+                string hash = BitConverter.ToString(SHA256.Create().ComputeHash(build)).Replace("-", "");
+                string record = ComSpecRecorder();
+                using (var portal = LauncherPortal(build, url => new { Version = "2026.12.1.1", Url = url + "/launcher/new.exe", Sha256 = hash, Message = "Исправления" }))
+                {
+                    MainForm form = Open(new LauncherConfig());
+                    Set(form, "launcherUpdateCheckStarted", true);
+                    Set(form, "config", new LauncherConfig { LauncherUpdateManifestUrl = portal.Url + "/launcher/manifest.json" });
+                    Drive<LauncherUpdateDialog>(dialog => { dialog.DialogResult = DialogResult.OK; return true; });
+                    Run(Call(form, "CheckLauncherUpdateAsync"));
+                    Wait(() => File.Exists(record) && File.ReadAllText(record).Contains("start"));
+                    string[] args = File.ReadAllLines(record);
+                    string downloaded = args.First(a => a.EndsWith(".exe") && a.Contains("AlvoNex Launcher-"));
+                    Assert.Equal("next launcher build", File.ReadAllText(downloaded));
+                    Assert.Contains("move", args);
+                    Assert.Contains(Application.ExecutablePath, args);
+                    Assert.Equal("2026.12.1.1", Settings.LauncherVersion);
+                    File.Delete(downloaded);
+                }
+            });
         }
 
         [Fact]
         public void LauncherUpdate_CancelEqualBuildAndBadManifests()
         {
-            string record = ComSpecRecorder();
-            string current;
-            using (var stream = File.OpenRead(Application.ExecutablePath))
-                current = BitConverter.ToString(SHA256.Create().ComputeHash(stream)).Replace("-", "");
-            var cases = new Func<string, object>[]
+            UiThread.Run(() =>
             {
-                url => new { Version = "2026.12.1.1", Url = url + "/launcher/new.exe", Sha256 = new string('B', 64) },
-                url => new { Version = "2026.12.2.1", Url = url + "/launcher/new.exe", Sha256 = current },
-                url => new { Version = "2026.12.3.1", Url = url + "/launcher/new.exe", Sha256 = "XYZ" },
-                url => new { Version = "2026.12.4.1", Url = url.Replace("https:", "http:") + "/launcher/new.exe", Sha256 = current },
-            };
-            var outcomes = new List<string>();
-            foreach (var manifest in cases)
-                using (var portal = LauncherPortal(new byte[1], manifest))
+                string record = ComSpecRecorder();
+                string current;
+                using (var stream = File.OpenRead(Application.ExecutablePath))
+                    current = BitConverter.ToString(SHA256.Create().ComputeHash(stream)).Replace("-", "");
+                var cases = new Func<string, object>[]
                 {
-                    MainForm form = Open(new LauncherConfig());
-                    Set(form, "launcherUpdateCheckStarted", true);
-                    Set(form, "config", new LauncherConfig { LauncherUpdateManifestUrl = portal.Url + "/launcher/manifest.json" });
-                    bool offered = false;
-                    System.Windows.Forms.Timer driver = Drive<LauncherUpdateDialog>(dialog => { offered = true; dialog.DialogResult = DialogResult.Cancel; return true; });
-                    Run(Call(form, "CheckLauncherUpdateAsync"));
-                    driver.Stop();
-                    outcomes.Add(offered + "|" + (File.Exists(SettingsPath) ? Settings.LauncherVersion : null) + "|" + Text(form, "statusLabel"));
-                }
-            Assert.Equal("True||Готово", outcomes[0]);
-            Assert.Equal("False|2026.12.2.1|Готово", outcomes[1]);
-            Assert.StartsWith("False|2026.12.2.1|Не удалось проверить обновление лаунчера", outcomes[2]);
-            Assert.StartsWith("False|2026.12.2.1|Не удалось проверить обновление лаунчера", outcomes[3]);
-            Assert.False(File.Exists(record));
+                    url => new { Version = "2026.12.1.1", Url = url + "/launcher/new.exe", Sha256 = new string('B', 64) },
+                    url => new { Version = "2026.12.2.1", Url = url + "/launcher/new.exe", Sha256 = current },
+                    url => new { Version = "2026.12.3.1", Url = url + "/launcher/new.exe", Sha256 = "XYZ" },
+                    url => new { Version = "2026.12.4.1", Url = url.Replace("https:", "http:") + "/launcher/new.exe", Sha256 = current },
+                };
+                var outcomes = new List<string>();
+                foreach (var manifest in cases)
+                    using (var portal = LauncherPortal(new byte[1], manifest))
+                    {
+                        MainForm form = Open(new LauncherConfig());
+                        Set(form, "launcherUpdateCheckStarted", true);
+                        Set(form, "config", new LauncherConfig { LauncherUpdateManifestUrl = portal.Url + "/launcher/manifest.json" });
+                        bool offered = false;
+                        System.Windows.Forms.Timer driver = Drive<LauncherUpdateDialog>(dialog => { offered = true; dialog.DialogResult = DialogResult.Cancel; return true; });
+                        Run(Call(form, "CheckLauncherUpdateAsync"));
+                        driver.Stop();
+                        outcomes.Add(offered + "|" + (File.Exists(SettingsPath) ? Settings.LauncherVersion : null) + "|" + Text(form, "statusLabel"));
+                    }
+                Assert.Equal("True||Готово", outcomes[0]);
+                Assert.Equal("False|2026.12.2.1|Готово", outcomes[1]);
+                Assert.StartsWith("False|2026.12.2.1|Не удалось проверить обновление лаунчера", outcomes[2]);
+                Assert.StartsWith("False|2026.12.2.1|Не удалось проверить обновление лаунчера", outcomes[3]);
+                Assert.False(File.Exists(record));
+            });
         }
 
         [Fact]
         public void Register_LoadsDocumentsRegistersAndTheNewAccountSignsIn()
         {
-            var accounts = new Dictionary<string, string>();
-            string sha = BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("text"))).Replace("-", "").ToLowerInvariant();
-            using (var portal = new TestPortal(false, request =>
+            UiThread.Run(() =>
             {
-                if (request.Path == "/legal/manifest.json")
-                    return Reply(new { ready = true, version = "2026-12-01.1", documents = new[] { "agreement", "rules", "offer", "privacy" }.Select(id =>
-                        new { id, version = "2026-12-01.1", sha256 = sha, archiveUrl = "/legal/revisions/2026-12-01.1/" + id + ".md" }) });
-                var body = Body(request);
-                if (request.Path == "/register") { accounts[(string)body["login"]] = (string)body["password"]; return Reply(new { Success = true }); }
-                string password;
-                return accounts.TryGetValue((string)body["login"], out password) && password == (string)body["password"]
-                    ? Reply(new { Success = true, Token = "t", ClientMode = "standard" }) : Reply(new { Success = false }, 401);
-            }))
-            {
-                System.Net.IWebProxy original = System.Net.WebRequest.DefaultWebProxy;
-                try
+                var accounts = new Dictionary<string, string>();
+                string sha = BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("text"))).Replace("-", "").ToLowerInvariant();
+                using (var portal = new TestPortal(false, request =>
                 {
-                    MainForm form = Open(new LauncherConfig { AuthUrl = portal.Url + "/login", RegistrationApiUrl = portal.Url + "/register" });
-                    System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("http://localhost:1", true);
-                    Call(form, "RegisterClicked", null, EventArgs.Empty);
-                    Wait(() => Notice(form) != "");
-                    Assert.Equal("Не удалось загрузить действующие правила и оферту. Проверьте подключение и повторите попытку", Notice(form));
-
-                    // The fixed documents host reaches this portal through the proxy's CONNECT.
-                    System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy(portal.Url, true);
-                    string version = null;
-                    Drive<RegistrationForm>(dialog =>
+                    if (request.Path == "/legal/manifest.json")
+                        return Reply(new { ready = true, version = "2026-12-01.1", documents = new[] { "agreement", "rules", "offer", "privacy" }.Select(id =>
+                            new { id, version = "2026-12-01.1", sha256 = sha, archiveUrl = "/legal/revisions/2026-12-01.1/" + id + ".md" }) });
+                    var body = Body(request);
+                    if (request.Path == "/register") { accounts[(string)body["login"]] = (string)body["password"]; return Reply(new { Success = true }); }
+                    string password;
+                    return accounts.TryGetValue((string)body["login"], out password) && password == (string)body["password"]
+                        ? Reply(new { Success = true, Token = "t", ClientMode = "standard" }) : Reply(new { Success = false }, 401);
+                }))
+                {
+                    System.Net.IWebProxy original = System.Net.WebRequest.DefaultWebProxy;
+                    try
                     {
-                        version = dialog.LegalVersion;
-                        var boxes = All(dialog).OfType<RoundTextBox>().ToArray();
-                        boxes[0].Text = "hero_01"; boxes[1].Text = "hero@example.com"; boxes[2].Text = boxes[3].Text = "secret123";
-                        All(dialog).OfType<CheckBox>().Single().Checked = true;
-                        ButtonOf(dialog, "ЗАРЕГИСТРИРОВАТЬСЯ").PerformClick();
-                        return true;
-                    });
-                    Call(form, "RegisterClicked", null, EventArgs.Empty);
-                    Wait(() => ((Label)Get(form, "registrationNotice")).Visible);
-                    Assert.Equal("2026-12-01.1", version);
-                    var registration = Body(portal.Requests.Last());
-                    Assert.Equal("2026-12-01.1", ((Dictionary<string, object>)registration["legal"])["version"]);
+                        MainForm form = Open(new LauncherConfig { AuthUrl = portal.Url + "/login", RegistrationApiUrl = portal.Url + "/register" });
+                        System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("http://localhost:1", true);
+                        Call(form, "RegisterClicked", null, EventArgs.Empty);
+                        Wait(() => Notice(form) != "");
+                        Assert.Equal("Не удалось загрузить действующие правила и оферту. Проверьте подключение и повторите попытку", Notice(form));
 
-                    ((RoundTextBox)Get(form, "loginBox")).Text = "hero_01";
-                    ((RoundTextBox)Get(form, "passwordBox")).Text = "secret123";
-                    Assert.True(Run<bool>(Call(form, "LoginCurrentCredentials")));
+                        // The fixed documents host reaches this portal through the proxy's CONNECT.
+                        System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy(portal.Url, true);
+                        string version = null;
+                        Drive<RegistrationForm>(dialog =>
+                        {
+                            version = dialog.LegalVersion;
+                            var boxes = All(dialog).OfType<RoundTextBox>().ToArray();
+                            boxes[0].Text = "hero_01"; boxes[1].Text = "hero@example.com"; boxes[2].Text = boxes[3].Text = "secret123";
+                            All(dialog).OfType<CheckBox>().Single().Checked = true;
+                            ButtonOf(dialog, "ЗАРЕГИСТРИРОВАТЬСЯ").PerformClick();
+                            return true;
+                        });
+                        Call(form, "RegisterClicked", null, EventArgs.Empty);
+                        Wait(() => ((Label)Get(form, "registrationNotice")).Visible);
+                        Assert.Equal("2026-12-01.1", version);
+                        var registration = Body(portal.Requests.Last());
+                        Assert.Equal("2026-12-01.1", ((Dictionary<string, object>)registration["legal"])["version"]);
+
+                        ((RoundTextBox)Get(form, "loginBox")).Text = "hero_01";
+                        ((RoundTextBox)Get(form, "passwordBox")).Text = "secret123";
+                        Assert.True(Run<bool>(Call(form, "LoginCurrentCredentials")));
+                    }
+                    finally { System.Net.WebRequest.DefaultWebProxy = original; }
                 }
-                finally { System.Net.WebRequest.DefaultWebProxy = original; }
-            }
+            });
         }
 
         [Fact]
         public void PasswordReset_SavesTheAccountWithTheNewPassword()
         {
-            using (var portal = new TestPortal(false, request =>
-                Reply(new { Success = !Body(request).ContainsKey("code") || (string)Body(request)["code"] == "654321" })))
+            UiThread.Run(() =>
             {
-                MainForm form = Open(new LauncherConfig { PasswordResetApiUrl = portal.Url + "/reset" });
-                Drive<PasswordResetForm>(dialog =>
+                using (var portal = new TestPortal(false, request =>
+                    Reply(new { Success = !Body(request).ContainsKey("code") || (string)Body(request)["code"] == "654321" })))
                 {
-                    var boxes = All(dialog).OfType<RoundTextBox>().ToArray();
-                    Button submit = All(dialog).OfType<Button>().FirstOrDefault(b => b.Enabled && (b.Text == "ОТПРАВИТЬ КОД" || b.Text == "СМЕНИТЬ ПАРОЛЬ"));
-                    if (submit == null) return false;
-                    if (submit.Text == "ОТПРАВИТЬ КОД") { boxes[0].Text = "player"; submit.PerformClick(); return false; }
-                    boxes[1].Text = "654321"; boxes[2].Text = boxes[3].Text = "newpass99";
-                    submit.PerformClick();
-                    return true;
-                });
-                Call(form, "ForgotPasswordClicked", null, EventArgs.Empty);
-                Assert.Equal(new[] { "login" }, Body(portal.Requests[0]).Keys);
-                Assert.Equal(new object[] { "player", "654321", "newpass99" }, Body(portal.Requests[1]).Values);
-                Assert.Equal("Пароль изменён. Аккаунт сохранён в лаунчере", Notice(form));
-                SavedAccount saved = Settings.Accounts.Single();
-                Assert.Equal("player", saved.Login);
-                Assert.Equal("newpass99", Encoding.UTF8.GetString(ProtectedData.Unprotect(
-                    Convert.FromBase64String(saved.ProtectedPassword), null, DataProtectionScope.CurrentUser)));
-            }
+                    MainForm form = Open(new LauncherConfig { PasswordResetApiUrl = portal.Url + "/reset" });
+                    Drive<PasswordResetForm>(dialog =>
+                    {
+                        var boxes = All(dialog).OfType<RoundTextBox>().ToArray();
+                        Button submit = All(dialog).OfType<Button>().FirstOrDefault(b => b.Enabled && (b.Text == "ОТПРАВИТЬ КОД" || b.Text == "СМЕНИТЬ ПАРОЛЬ"));
+                        if (submit == null) return false;
+                        if (submit.Text == "ОТПРАВИТЬ КОД") { boxes[0].Text = "player"; submit.PerformClick(); return false; }
+                        boxes[1].Text = "654321"; boxes[2].Text = boxes[3].Text = "newpass99";
+                        submit.PerformClick();
+                        return true;
+                    });
+                    Call(form, "ForgotPasswordClicked", null, EventArgs.Empty);
+                    Assert.Equal(new[] { "login" }, Body(portal.Requests[0]).Keys);
+                    Assert.Equal(new object[] { "player", "654321", "newpass99" }, Body(portal.Requests[1]).Values);
+                    Assert.Equal("Пароль изменён. Аккаунт сохранён в лаунчере", Notice(form));
+                    SavedAccount saved = Settings.Accounts.Single();
+                    Assert.Equal("player", saved.Login);
+                    Assert.Equal("newpass99", Encoding.UTF8.GetString(ProtectedData.Unprotect(
+                        Convert.FromBase64String(saved.ProtectedPassword), null, DataProtectionScope.CurrentUser)));
+                }
+            });
         }
     }
 }
