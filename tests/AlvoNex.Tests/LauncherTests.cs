@@ -306,6 +306,21 @@ namespace AlvoNex.Tests
             });
         }
 
+        /// <summary>
+        /// Answers the next folder dialog with path, through Mono's dialog form and its owner.
+        /// </summary>
+        static void ChooseFolder(string path)
+        {
+            Drive<Form>(dialog =>
+            {
+                var owner = dialog.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog) as FolderBrowserDialog;
+                if (owner == null) return false;
+                owner.SelectedPath = path;
+                dialog.DialogResult = DialogResult.OK;
+                return true;
+            });
+        }
+
         [Fact]
         public void GameFolder_ChosenFolderGetsAlvoNexSubfolderAndIsSaved()
         {
@@ -315,28 +330,14 @@ namespace AlvoNex.Tests
                 MainForm form = Open(new LauncherConfig { ManifestUrl = "https://localhost:1/client/manifest.json" });
                 var button = (Button)Get(form, "directoryButton");
                 Assert.Equal("УСТАНОВИТЬ ИГРУ", button.Text);
-                Drive<Form>(dialog =>
-                {
-                    var owner = dialog.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog) as FolderBrowserDialog;
-                    if (owner == null) return false;
-                    owner.SelectedPath = parent;
-                    dialog.DialogResult = DialogResult.OK;
-                    return true;
-                });
+                ChooseFolder(parent);
                 button.PerformClick();
                 string installed = Path.Combine(parent, "AlvoNex");
                 Assert.True(Directory.Exists(installed));
                 Assert.Equal(installed, Settings.GameDirectory);
 
                 File.WriteAllText(Path.Combine(installed, "R2ClientRU.exe"), "client");
-                Drive<Form>(dialog =>
-                {
-                    var owner = dialog.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog) as FolderBrowserDialog;
-                    if (owner == null) return false;
-                    owner.SelectedPath = installed;
-                    dialog.DialogResult = DialogResult.OK;
-                    return true;
-                });
+                ChooseFolder(installed);
                 button.PerformClick();
                 Assert.Equal(installed, Settings.GameDirectory);
                 Assert.Equal("ПАПКА ИГРЫ", button.Text);
