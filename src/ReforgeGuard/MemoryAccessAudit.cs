@@ -462,18 +462,22 @@ public static class MemoryWriterReport
 	}
 	public static bool Store(int pid, long started, string imageHash)
 	{
+		return StoreOnce(DirectoryName, ReportPath(pid, started), imageHash);
+	}
+	// The durable write shared with ProgramEvidenceReceipt.
+	internal static bool StoreOnce(string directory, string path, string text)
+	{
 		string temporaryPath = null;
 		try
 		{
-			Directory.CreateDirectory(DirectoryName);
-			var path = ReportPath(pid, started);
+			Directory.CreateDirectory(directory);
 			// An existing report is kept unchanged and counts as stored.
 			if (File.Exists(path)) return true;
-			temporaryPath = Path.Combine(DirectoryName,
+			temporaryPath = Path.Combine(directory,
 				Guid.NewGuid().ToString("N") + ".tmp");
 			// Writing to a temporary file and then moving it means Read never sees a partly
 			// written report.
-			File.WriteAllText(temporaryPath, imageHash);
+			File.WriteAllText(temporaryPath, text);
 			File.Move(temporaryPath, path);
 			return true;
 		}
@@ -509,7 +513,11 @@ public static class MemoryWriterReport
 	}
 	public static void Acknowledge(int pid, long started)
 	{
-		try { File.Delete(ReportPath(pid, started)); }
+		Remove(ReportPath(pid, started));
+	}
+	internal static void Remove(string path)
+	{
+		try { File.Delete(path); }
 		catch (IOException) { }
 		catch (UnauthorizedAccessException) { }
 	}

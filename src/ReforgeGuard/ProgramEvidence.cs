@@ -51,7 +51,7 @@ public sealed class ProgramEvidence
 	}
 }
 // Durable program evidence, one receipt per protected process instance, kept until the launcher
-// has reported it. Stored like MemoryWriterReport, as JSON.
+// has reported it. Stored through MemoryWriterReport's durable write, as JSON.
 public static class ProgramEvidenceReceipt
 {
 	private const int MaxLength = 65536;
@@ -65,29 +65,10 @@ public static class ProgramEvidenceReceipt
 	}
 	public static bool Store(ProgramEvidence evidence)
 	{
-		if (evidence == null || !evidence.IsValid()) return false;
-		string temporaryPath = null;
-		try
-		{
-			Directory.CreateDirectory(DirectoryName);
-			var path = ReceiptPath(evidence.ProtectedPid, evidence.ProtectedStartedTicks);
-			// The first receipt for a process instance is kept and counts as stored.
-			if (File.Exists(path)) return true;
-			temporaryPath = Path.Combine(DirectoryName, Guid.NewGuid().ToString("N") + ".tmp");
-			// Read never sees a partly written receipt, because it appears only by the move.
-			File.WriteAllText(temporaryPath, new JavaScriptSerializer().Serialize(evidence));
-			File.Move(temporaryPath, path);
-			return true;
-		}
-		catch (IOException) { return false; }
-		catch (UnauthorizedAccessException) { return false; }
-		finally
-		{
-			if (temporaryPath != null)
-				try { File.Delete(temporaryPath); }
-				catch (IOException) { }
-				catch (UnauthorizedAccessException) { }
-		}
+		// The first receipt for a process instance is kept and counts as stored.
+		return evidence != null && evidence.IsValid() && MemoryWriterReport.StoreOnce(DirectoryName,
+			ReceiptPath(evidence.ProtectedPid, evidence.ProtectedStartedTicks),
+			new JavaScriptSerializer().Serialize(evidence));
 	}
 	public static ProgramEvidence Read(int pid, long started)
 	{
@@ -115,9 +96,7 @@ public static class ProgramEvidenceReceipt
 	}
 	public static void Acknowledge(int pid, long started)
 	{
-		try { File.Delete(ReceiptPath(pid, started)); }
-		catch (IOException) { }
-		catch (UnauthorizedAccessException) { }
+		MemoryWriterReport.Remove(ReceiptPath(pid, started));
 	}
 }
 }
