@@ -163,7 +163,7 @@ public sealed class ImageMonitor{
  /// The file on disk must match the approved hash and preferred base before its relocation data is
  /// used.
  /// </summary>
- public ImageMonitor(IntPtr h,uint a,string path,ImageRule r){handle=h;address=a;rule=r;if(!string.Equals(Hashing.FileHash(path),r.Hash,StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("APPROVED_FILE_MISMATCH"); pe=new Pe(File.ReadAllBytes(path)); if(pe.ImageBase!=r.ImageBase) throw new InvalidDataException("Image base");}
+ public ImageMonitor(IntPtr h,uint a,string path,ImageRule r){handle=h;address=a;rule=r;byte[] file=File.ReadAllBytes(path);if(!string.Equals(Hashing.Bytes(file),r.Hash,StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("APPROVED_FILE_MISMATCH"); pe=new Pe(file); if(pe.ImageBase!=r.ImageBase) throw new InvalidDataException("Image base");}
  public void Check(Block b){byte[] raw=Native.Read(handle,checked(address+b.Rva),b.Length);pe.Normalize(raw,b.Rva,address);if(Hashing.Bytes(raw)!=b.Hash)throw new InvalidDataException("CODE_MODIFIED");}
  /// <summary>
  /// Every tick checks all critical blocks, then 16 ordinary blocks in turn, wrapping, so the whole
