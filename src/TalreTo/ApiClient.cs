@@ -35,8 +35,8 @@ namespace TalreTo
         {
             HttpWebResponse rejected = error.Response as HttpWebResponse;
             // 401 and 429 get fixed messages without reading the body.
-            if (rejected != null && rejected.StatusCode == HttpStatusCode.Unauthorized) return Failure("Неверный логин или пароль");
-            if (rejected != null && rejected.StatusCode == (HttpStatusCode)429) return Failure("Слишком много попыток. Попробуйте немного позже");
+            if (rejected != null && rejected.StatusCode == HttpStatusCode.Unauthorized) { rejected.Close(); return Failure("Неверный логин или пароль"); }
+            if (rejected != null && rejected.StatusCode == (HttpStatusCode)429) { rejected.Close(); return Failure("Слишком много попыток. Попробуйте немного позже"); }
 
             try
             {

@@ -1242,7 +1242,7 @@ namespace TalreTo
             ShowAccountView(false);
             loginBox.Text = login ?? "";
             passwordBox.Text = "";
-            if (!string.IsNullOrWhiteSpace(message)) ShowAuthError(message);
+            if (!string.IsNullOrWhiteSpace(message)) ShowInlineNotice(message, true);
             passwordBox.Focus();
         }
 
@@ -1449,8 +1449,8 @@ namespace TalreTo
         string AuthErrorText(WebException exception)
         {
             var response = exception.Response as HttpWebResponse;
-            if (response != null && response.StatusCode == HttpStatusCode.Unauthorized) return "Неверный логин или пароль";
-            if (response != null && response.StatusCode == (HttpStatusCode)429) return "Слишком много попыток. Попробуйте немного позже";
+            if (response != null && response.StatusCode == HttpStatusCode.Unauthorized) { response.Close(); return "Неверный логин или пароль"; }
+            if (response != null && response.StatusCode == (HttpStatusCode)429) { response.Close(); return "Слишком много попыток. Попробуйте немного позже"; }
             try
             {
                 using (Stream stream = exception.Response?.GetResponseStream())
@@ -1517,7 +1517,9 @@ namespace TalreTo
                     {
                         client.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
                         string response = await client.UploadStringTaskAsync(config.RegistrationApiUrl, "POST", payload);
-                        ApiResponse result = json.Deserialize<ApiResponse>(response);
+                        ApiResponse result;
+                        try { result = json.Deserialize<ApiResponse>(response); }
+                        catch (ArgumentException) { result = null; }
                         if (result == null || !result.Success)
                         {
                             MessageBox.Show(this, result == null ? "Некорректный ответ сервера." : result.Message, "Регистрация", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -1638,6 +1640,7 @@ namespace TalreTo
         private sealed class TimeoutWebClient : WebClient
         {
             private readonly int timeoutMs;
+            private System.Threading.Timer watchdog;
             public TimeoutWebClient(int timeoutMs) { this.timeoutMs = timeoutMs; }
             protected override WebRequest GetWebRequest(Uri address)
             {
@@ -1645,8 +1648,15 @@ namespace TalreTo
                 request.Timeout = timeoutMs;
                 HttpWebRequest http = request as HttpWebRequest;
                 if (http != null) http.ReadWriteTimeout = timeoutMs;
+                // Both timeouts bind only blocking calls, so the async methods abort the request
+                // once no data has moved for the same time.
+                watchdog?.Dispose();
+                watchdog = new System.Threading.Timer(delegate { request.Abort(); }, null, timeoutMs, System.Threading.Timeout.Infinite);
                 return request;
             }
+            protected override void OnDownloadProgressChanged(DownloadProgressChangedEventArgs e) { watchdog?.Change(timeoutMs, System.Threading.Timeout.Infinite); base.OnDownloadProgressChanged(e); }
+            protected override void OnUploadProgressChanged(UploadProgressChangedEventArgs e) { watchdog?.Change(timeoutMs, System.Threading.Timeout.Infinite); base.OnUploadProgressChanged(e); }
+            protected override void Dispose(bool disposing) { if (disposing) watchdog?.Dispose(); base.Dispose(disposing); }
         }
 
         /// <summary>

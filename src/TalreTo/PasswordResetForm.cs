@@ -104,8 +104,8 @@ namespace TalreTo
         }
 
         /// <summary>
-        /// Runs on a worker thread with the blocking call, so the timeout applies (it does not to
-        /// WebClient's async methods). Failures come back as an unsuccessful ApiResponse.
+        /// Runs on a worker thread with the blocking call. Failures come back as an unsuccessful
+        /// ApiResponse.
         /// </summary>
         ApiResponse Post(string payload)
         {

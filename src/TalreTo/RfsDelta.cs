@@ -32,7 +32,7 @@ namespace TalreTo
                 // A file that is not a ZIP, or not a supported one, is indexed as a single segment
                 // covering the whole file.
                 try { boundaries = ZipBoundaries(input); }
-                catch (InvalidDataException) { boundaries = new List<long> { 0, input.Length }; }
+                catch (Exception error) when (error is InvalidDataException || error is EndOfStreamException) { boundaries = new List<long> { 0, input.Length }; }
                 RfsDeltaIndex index = new RfsDeltaIndex { Format = 1, Size = input.Length, Blocks = new List<RfsDeltaBlock>() };
                 byte[] data = new byte[MaxBlockSize];
                 // ZipBoundaries moves the stream, so it has to be rewound before hashing starts.

@@ -197,7 +197,7 @@ namespace TalreTo
                 // Every result, whether patched or fully downloaded, is hashed again before it
                 // replaces the target. On a mismatch the temp file is deleted and the update
                 // stops, leaving the target untouched.
-                if (!(await HashAsync(temp, null)).Equals(p.File.Sha256.Replace("-", ""),
+                if (!(await HashAsync(temp, null)).Equals(NormalizeHash(p.File.Sha256),
                     StringComparison.OrdinalIgnoreCase))
                 {
                     File.Delete(temp); throw new InvalidDataException("Контрольная сумма не совпала: " + p.Relative);

@@ -122,7 +122,10 @@ namespace AlvoNex.Tests
         public async Task InstallsIntoEmptyFolder()
         {
             byte[] a = Bytes(200000), b = Bytes(200000);
-            await Run(true, Publish("a.txt", a), Publish("sub/b.bin", b));
+            // A hash with spaces around it is taken trimmed, as the scan takes it.
+            ManifestFile first = Publish("a.txt", a);
+            first.Sha256 = " " + first.Sha256 + " ";
+            await Run(true, first, Publish("sub/b.bin", b));
             Assert.Equal(a, File.ReadAllBytes(Game("a.txt")));
             Assert.Equal(b, File.ReadAllBytes(Game(Path.Combine("sub", "b.bin"))));
             Assert.True(File.Exists(Game(".reforge-update-v1.json")));

@@ -303,6 +303,13 @@ namespace AlvoNex.Tests
                 Assert.Equal("ВОЙТИ", PlayText(form));
                 ((Button)Get(form, "backToAccountsButton")).PerformClick();
                 Assert.Equal("НАЧАТЬ ИГРУ", PlayText(form));
+
+                // A saved password that no longer decrypts leaves the login form open to type it again.
+                ((UserSettings)Get(form, "userSettings")).Accounts[0].ProtectedPassword = "AAAA";
+                Run(Call(form, "LaunchActiveAccount"));
+                Assert.Equal("ВОЙТИ", PlayText(form));
+                Assert.Equal("second", ((RoundTextBox)Get(form, "loginBox")).Text);
+                Assert.Equal("Введите пароль для этого аккаунта ещё раз", Notice(form));
             });
         }
 
@@ -518,6 +525,7 @@ namespace AlvoNex.Tests
             UiThread.Run(() =>
             {
                 var accounts = new Dictionary<string, string>();
+                bool garbled = false;
                 string sha = BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("text"))).Replace("-", "").ToLowerInvariant();
                 using (var portal = new TestPortal(false, request =>
                 {
@@ -525,6 +533,7 @@ namespace AlvoNex.Tests
                         return Reply(new { ready = true, version = "2026-12-01.1", documents = new[] { "agreement", "rules", "offer", "privacy" }.Select(id =>
                             new { id, version = "2026-12-01.1", sha256 = sha, archiveUrl = "/legal/revisions/2026-12-01.1/" + id + ".md" }) });
                     var body = Body(request);
+                    if (request.Path == "/register" && garbled) return new TestPortal.Reply { Body = "<html>" };
                     if (request.Path == "/register") { accounts[(string)body["login"]] = (string)body["password"]; return Reply(new { Success = true }); }
                     string password;
                     return accounts.TryGetValue((string)body["login"], out password) && password == (string)body["password"]
@@ -543,7 +552,7 @@ namespace AlvoNex.Tests
                         // The fixed documents host reaches this portal through the proxy's CONNECT.
                         System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy(portal.Url, true);
                         string version = null;
-                        Drive<RegistrationForm>(dialog =>
+                        Func<RegistrationForm, bool> fill = dialog =>
                         {
                             version = dialog.LegalVersion;
                             var boxes = All(dialog).OfType<RoundTextBox>().ToArray();
@@ -551,7 +560,17 @@ namespace AlvoNex.Tests
                             All(dialog).OfType<CheckBox>().Single().Checked = true;
                             ButtonOf(dialog, "ЗАРЕГИСТРИРОВАТЬСЯ").PerformClick();
                             return true;
-                        });
+                        };
+                        // A reply that is not JSON is reported, not thrown out of the click handler.
+                        garbled = true;
+                        Drive(fill);
+                        Func<string> garbledText = CatchMessageBox();
+                        Call(form, "RegisterClicked", null, EventArgs.Empty);
+                        Wait(() => garbledText() != null);
+                        Assert.Equal("Некорректный ответ сервера.", garbledText());
+                        garbled = false;
+
+                        Drive(fill);
                         Call(form, "RegisterClicked", null, EventArgs.Empty);
                         Wait(() => ((Label)Get(form, "registrationNotice")).Visible);
                         Assert.Equal("2026-12-01.1", version);
