@@ -12,7 +12,7 @@ namespace ReforgeGuard {
 /// Compares an executable against the signed cheat-family rules. Returns the family code, or null
 /// when the file is not PE or nothing matches.
 /// </summary>
-public static class FamilyDetectionV2 {
+public static class FamilyDetection {
  const int MaxImage = 128 * 1024 * 1024;
  static uint U32(byte[] a, int n) { if (n < 0 || n > a.Length - 4) throw new InvalidDataException("PE bounds"); return BitConverter.ToUInt32(a, n); }
  static ushort U16(byte[] a, int n) { if (n < 0 || n > a.Length - 2) throw new InvalidDataException("PE bounds"); return BitConverter.ToUInt16(a, n); }
@@ -49,9 +49,9 @@ public static class FamilyDetectionV2 {
   // strings can match it.
   Pe pe = null; try { pe = new Pe(raw); } catch {}
   foreach (Family f in policy.Families) {
-   int normalized = 0;
+   int anchorHits = 0;
    if (pe != null) foreach (Block b in f.Anchors) {
-    try { if (Hashing.Bytes(pe.Canonical(b.Rva,b.Length))==b.Hash) normalized++; } catch { }
+    try { if (Hashing.Bytes(pe.Canonical(b.Rva,b.Length))==b.Hash) anchorHits++; } catch { }
    }
    // The three imports are searched with their NUL terminators so that longer names do not match
    // by prefix.
@@ -60,16 +60,16 @@ public static class FamilyDetectionV2 {
                   && Contains(raw,Encoding.ASCII.GetBytes("OpenProcess\0"));
    // With indicators present, a family with too few anchors and without all three imports is
    // skipped before the string scan.
-   if (f.Indicators != null && normalized < f.Threshold && !apiTrio) continue;
-   int legacy = 0; if (f.Indicators != null) foreach (string s in f.Indicators) {
-    if (!string.IsNullOrEmpty(s) && Contains(raw,Encoding.ASCII.GetBytes(s+"\0"))) legacy++;
+   if (f.Indicators != null && anchorHits < f.Threshold && !apiTrio) continue;
+   int indicatorHits = 0; if (f.Indicators != null) foreach (string s in f.Indicators) {
+    if (!string.IsNullOrEmpty(s) && Contains(raw,Encoding.ASCII.GetBytes(s+"\0"))) indicatorHits++;
    }
    // An indicator rule with a threshold of 8 or more needs either anchors plus at least four
    // strings, or many strings plus the import trio. Otherwise anchors alone decide.
    if (f.Indicators != null && f.IndicatorThreshold>=8) {
-    if ((normalized >= f.Threshold && legacy >= 4) || (legacy >= f.IndicatorThreshold && apiTrio)) return f.Code;
+    if ((anchorHits >= f.Threshold && indicatorHits >= 4) || (indicatorHits >= f.IndicatorThreshold && apiTrio)) return f.Code;
    }
-   else if (normalized >= f.Threshold) return f.Code;
+   else if (anchorHits >= f.Threshold) return f.Code;
   }
   return null;
  }
@@ -137,7 +137,7 @@ public sealed class Pe {
  /// </summary>
  public void Normalize(byte[] b,uint rva,uint actualBase){foreach(uint r in Relocs) if(r>=rva && r+4ul<=(ulong)((long)rva+b.Length)){int i=(int)(r-rva);Buffer.BlockCopy(BitConverter.GetBytes(BitConverter.ToUInt32(b,i)-actualBase),0,b,i,4);} foreach(uint i in Iat) if(i>=rva && i+4ul<=(ulong)((long)rva+b.Length))Array.Clear(b,(int)(i-rva),4);}
 }
-public static class Detection { public static string Match(byte[] bytes, Policy policy){ return FamilyDetectionV2.Match(bytes,policy); } }
+public static class Detection { public static string Match(byte[] bytes, Policy policy){ return FamilyDetection.Match(bytes,policy); } }
 public static class Native{
  [DllImport("kernel32.dll",SetLastError=true)] public static extern IntPtr OpenProcess(uint access,bool inherit,int pid); [DllImport("kernel32.dll",SetLastError=true)] public static extern bool ReadProcessMemory(IntPtr h,IntPtr a,byte[] b,UIntPtr n,out UIntPtr read); [DllImport("kernel32.dll")] public static extern bool CloseHandle(IntPtr h);
  [DllImport("kernel32.dll",SetLastError=true)] public static extern bool TerminateProcess(IntPtr h,uint code);

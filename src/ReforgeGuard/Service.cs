@@ -27,7 +27,7 @@ public sealed class Scanner{
  /// of a stale verdict. Entries live 3 seconds, and the whole cache is dropped once it holds more
  /// than 8192 entries.
  /// </summary>
- public string FileVerdict(string file){var i=new FileInfo(file);string k=file+"|"+i.Length+"|"+i.LastWriteTimeUtc.Ticks;Cached old;long now=Stopwatch.GetTimestamp();if(cache.TryGetValue(k,out old)&&old.Expires>now){return old.Match;}string m=Detection.Match(FamilyDetectionV2.ReadImage(file),policy);if(cache.Count>8192)cache.Clear();cache[k]=new Cached{Match=m,Expires=now+3*Stopwatch.Frequency};return m;}
+ public string FileVerdict(string file){var i=new FileInfo(file);string k=file+"|"+i.Length+"|"+i.LastWriteTimeUtc.Ticks;Cached old;long now=Stopwatch.GetTimestamp();if(cache.TryGetValue(k,out old)&&old.Expires>now){return old.Match;}string m=Detection.Match(FamilyDetection.ReadImage(file),policy);if(cache.Count>8192)cache.Clear();cache[k]=new Cached{Match=m,Expires=now+3*Stopwatch.Frequency};return m;}
  sealed class Cached{public string Match;public long Expires;}
  public string Scan(int session){
   // With no families configured there is nothing to match, so the sweep is skipped entirely.
@@ -158,6 +158,6 @@ public sealed class GuardService:ServiceBase{
  /// "--classify" prints the family match for one file, or CLEAN. Any startup failure is logged and
  /// returns exit code 1.
  /// </summary>
- public static int Main(string[] args){try{if(args.Length==2&&args[0]=="--install"){Install(Path.GetFullPath(args[1]));return 0;}if(args.Length==1&&args[0]=="--uninstall"){Uninstall();return 0;}if(args.Length==2&&args[0]=="--classify"){var p=Policy.Load(AppDomain.CurrentDomain.BaseDirectory);Console.WriteLine(Detection.Match(FamilyDetectionV2.ReadImage(args[1]),p)??"CLEAN");return 0;}ServiceBase.Run(new GuardService());return 0;}catch(Exception ex){Log("START_FAILED_"+ex.GetType().Name,0);Console.Error.WriteLine(ex.Message);return 1;}}
+ public static int Main(string[] args){try{if(args.Length==2&&args[0]=="--install"){Install(Path.GetFullPath(args[1]));return 0;}if(args.Length==1&&args[0]=="--uninstall"){Uninstall();return 0;}if(args.Length==2&&args[0]=="--classify"){var p=Policy.Load(AppDomain.CurrentDomain.BaseDirectory);Console.WriteLine(Detection.Match(FamilyDetection.ReadImage(args[1]),p)??"CLEAN");return 0;}ServiceBase.Run(new GuardService());return 0;}catch(Exception ex){Log("START_FAILED_"+ex.GetType().Name,0);Console.Error.WriteLine(ex.Message);return 1;}}
 }
 }
