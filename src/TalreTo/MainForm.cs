@@ -684,7 +684,7 @@ namespace TalreTo
                 // The installed-manifest shortcut applies only to non-full checks, and only when
                 // the ".reforge-update-v1.json" marker is absent from the game folder. Otherwise
                 // ClientFileUpdater gets a null installedManifest.
-                if (!fullVerification && !File.Exists(Path.Combine(gameDir, ".reforge-update-v1.json")))
+                if (!fullVerification && !File.Exists(Path.Combine(gameDir, ClientUpdateState.FileName)))
                     installedManifest = await TryLoadInstalledManifest(manifestUrl, gameDir, manifest, ExecutableFor(admin));
                 SetStatus(fullVerification ? "Проверка файлов..." : "Сравнение файлов клиента...", 0);
                 await ClientFileUpdater.ApplyAsync(manifest, gameDir,
@@ -980,7 +980,7 @@ namespace TalreTo
                         continue;
                     var memoryFinding = new SecuritySignature
                     {
-                        DetectionCode = "R2BOT_UNAPPROVED_MEMORY_WRITER_V2",
+                        DetectionCode = MemoryWriterReport.DetectionCode,
                         Sha256 = memoryProcessHash,
                         Program = program
                     };

@@ -39,7 +39,7 @@ namespace TalreTo
             // The lock file is opened with FileShare.None and held for the whole update, so a
             // second updater on the same directory fails here instead of racing on the same temp
             // files and state file.
-            using (new FileStream(Path.Combine(gameDir, ".reforge-update.lock"),
+            using (new FileStream(Path.Combine(gameDir, ClientUpdateState.LockName),
                 FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
                 await ApplyLockedAsync(manifest, gameDir, report, log, fullVerification, previous);
         }
@@ -489,7 +489,7 @@ namespace TalreTo
             if (manager == IntPtr.Zero) return false;
             try
             {
-                var service = OpenService(manager, "AlvoNexGuard", 0x0004);
+                var service = OpenService(manager, ReforgeGuard.GuardService.ServiceId, 0x0004);
                 if (service == IntPtr.Zero) return false;
                 try
                 {
@@ -505,7 +505,7 @@ namespace TalreTo
 
         static byte[] RequestProof(byte[] request)
         {
-            using (var pipe = new NamedPipeClientStream(".", "AlvoNexGuardLeaseV1",
+            using (var pipe = new NamedPipeClientStream(".", ReforgeGuard.GuardLeaseWire.Pipe,
                 PipeDirection.InOut, PipeOptions.Asynchronous))
             {
                 // Every pipe step is bounded to about one second, and the reply must be exactly
@@ -513,7 +513,7 @@ namespace TalreTo
                 pipe.Connect(1000);
                 if (!IsService(pipe.SafePipeHandle)) return null;
                 if (!pipe.WriteAsync(request, 0, request.Length).Wait(1000)) return null;
-                var response = new byte[168];
+                var response = new byte[ReforgeGuard.GuardLeaseWire.ReplySize];
                 int offset = 0;
                 while (offset < response.Length)
                 {
@@ -553,7 +553,7 @@ namespace TalreTo
                 if (proof == null) return false;
                 body["nonce"] = challenge.Nonce;
                 body["proof"] = Convert.ToBase64String(proof);
-                body["build"] = "2026.11.6.2";
+                body["build"] = ReforgeGuard.GuardLeaseWire.BuildId;
                 body["pid"] = pid.ToString(CultureInfo.InvariantCulture);
                 body["started"] = started.ToString(CultureInfo.InvariantCulture);
                 var acknowledgment = await Post<Acknowledgment>(new Uri(auth,
