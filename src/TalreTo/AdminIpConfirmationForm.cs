@@ -25,14 +25,14 @@ namespace TalreTo
             Controls.Add(new Label{Text="Вход администратора с нового адреса.\nВведите код из письма на привязанной почте.",Left=30,Top=68,Width=400,Height=48});
             codeBox=new RoundTextBox{Left=30,Top=125,Width=400,Height=46}; Controls.Add(codeBox);
             status=new Label{Text="Код действует 10 минут. Не более 5 попыток.",Left=30,Top=187,Width=400,Height=67,ForeColor=LauncherTheme.Gold}; Controls.Add(status);
-            confirm=Button("ПОДТВЕРДИТЬ И ВОЙТИ",30,263,400,42); resend=Button("ОТПРАВИТЬ ЕЩЁ РАЗ",30,316,252,32); cancel=Button("ОТМЕНА",294,316,136,32);
+            confirm=NewButton("ПОДТВЕРДИТЬ И ВОЙТИ",30,263,400,42); resend=NewButton("ОТПРАВИТЬ ЕЩЁ РАЗ",30,316,252,32); cancel=NewButton("ОТМЕНА",294,316,136,32);
             confirm.Click+=async (_,__)=>await Submit(false); resend.Click+=async (_,__)=>await Submit(true); cancel.Click+=(_,__)=>{DialogResult=DialogResult.Cancel;Close();}; AcceptButton=confirm; CancelButton=cancel;
             // Closing is refused while a request is in flight, so the form cannot be disposed
             // under an awaiting Submit. The form starts at opacity 0 and is revealed 100 ms after
             // the first paint. The IsDisposed check covers a close during that delay.
             FormClosing+=(_,e)=>{if(busy)e.Cancel=true;}; Shown+=async (_,__)=>{WindowChrome.ApplyRoundedRegion(this,22);Invalidate(true);Update();await Task.Delay(100); if(!IsDisposed){Opacity=1;codeBox.Focus();}};
         }
-        private Button Button(string text,int x,int y,int w,int h){Button button=new Button{Text=text,Left=x,Top=y,Width=w,Height=h};LauncherTheme.StyleButton(button,LauncherTheme.Primary,LauncherTheme.PrimaryHover,LauncherTheme.PrimaryPressed,true);Controls.Add(button);return button;}
+        private Button NewButton(string text,int x,int y,int w,int h){Button button=new Button{Text=text,Left=x,Top=y,Width=w,Height=h};LauncherTheme.StyleButton(button,LauncherTheme.Primary,LauncherTheme.PrimaryHover,LauncherTheme.PrimaryPressed,true);Controls.Add(button);return button;}
         private async Task Submit(bool resending)
         {
             // Resending skips validation. Confirming requires exactly six ASCII digits after

@@ -224,13 +224,13 @@ namespace TalreTo
             close.Click += delegate { Close(); };
             Controls.Add(close);
 
-            var glassPanel = contentPanel = new ShadePanel
+            contentPanel = new ShadePanel
             {
                 Left = 310, Top = 126, Width = 400, Height = 405,
                 BorderStyle = BorderStyle.FixedSingle
             };
-            WindowChrome.EnableDragging(glassPanel, this);
-            Controls.Add(glassPanel);
+            WindowChrome.EnableDragging(contentPanel, this);
+            Controls.Add(contentPanel);
 
             authNotice = NewLabel("", 310, 84, 400, 31, 9.5f, FontStyle.Bold, Color.FromArgb(242, 176, 176), false);
             authNotice.BackColor = Color.FromArgb(58, 22, 28);
@@ -242,16 +242,16 @@ namespace TalreTo
             formTitle = NewLabel("Вход в аккаунт", 42, 39, 316, 36, 18f, FontStyle.Bold, Color.WhiteSmoke, true);
             formTitle.TextAlign = ContentAlignment.MiddleCenter;
             WindowChrome.EnableDragging(formTitle, this);
-            glassPanel.Controls.Add(formTitle);
+            contentPanel.Controls.Add(formTitle);
             loginCaption = NewLabel("ЛОГИН", 42, 99, 180, 20, 9f, FontStyle.Regular, Color.FromArgb(166, 160, 148));
-            glassPanel.Controls.Add(loginCaption);
-            loginBox = NewInput(42, 123, 316, false); SetCueBanner(loginBox, "Введите логин"); glassPanel.Controls.Add(loginBox);
+            contentPanel.Controls.Add(loginCaption);
+            loginBox = NewInput(42, 123, 316, false); SetCueBanner(loginBox, "Введите логин"); contentPanel.Controls.Add(loginBox);
             passwordCaption = NewLabel("ПАРОЛЬ", 42, 187, 180, 20, 9f, FontStyle.Regular, Color.FromArgb(166, 160, 148));
-            glassPanel.Controls.Add(passwordCaption);
-            passwordBox = NewInput(42, 211, 316, true); SetCueBanner(passwordBox, "Введите пароль"); glassPanel.Controls.Add(passwordBox);
+            contentPanel.Controls.Add(passwordCaption);
+            passwordBox = NewInput(42, 211, 316, true); SetCueBanner(passwordBox, "Введите пароль"); contentPanel.Controls.Add(passwordBox);
 
             activeAccountCaption = NewLabel("АКТИВНЫЙ АККАУНТ", 42, 99, 220, 20, 9f, FontStyle.Regular, Color.FromArgb(166, 160, 148));
-            glassPanel.Controls.Add(activeAccountCaption);
+            contentPanel.Controls.Add(activeAccountCaption);
             accountBox = new BufferedListBox
             {
                 Left = 42, Top = 123, Width = 316, Height = 74, DrawMode = DrawMode.OwnerDrawFixed,
@@ -261,36 +261,36 @@ namespace TalreTo
             accountBox.DrawItem += AccountBoxDrawItem;
             accountBox.SelectedIndexChanged += AccountSelectionChanged;
             accountBox.MouseClick += AccountBoxMouseClick;
-            glassPanel.Controls.Add(accountBox);
+            contentPanel.Controls.Add(accountBox);
             addAccountButton = NewButton("＋  ДОБАВИТЬ АККАУНТ", 42, 211, 316, 43, Color.FromArgb(30, 29, 27));
             addAccountButton.ForeColor = LauncherTheme.Gold;
             addAccountButton.FlatAppearance.BorderColor = Color.FromArgb(83, 75, 58);
             addAccountButton.FlatAppearance.BorderSize = 1;
             addAccountButton.Click += AddAccountClicked;
-            glassPanel.Controls.Add(addAccountButton);
+            contentPanel.Controls.Add(addAccountButton);
             backToAccountsButton = NewButton("←  К АККАУНТАМ", 42, 268, 154, 22, Color.Transparent);
             LauncherTheme.StyleTextAction(backToAccountsButton);
             backToAccountsButton.Click += BackToAccountsClicked;
-            glassPanel.Controls.Add(backToAccountsButton);
+            contentPanel.Controls.Add(backToAccountsButton);
             forgotPasswordButton = NewButton("ЗАБЫЛИ ПАРОЛЬ?", 204, 268, 154, 22, Color.Transparent);
             LauncherTheme.StyleTextAction(forgotPasswordButton);
             forgotPasswordButton.Click += ForgotPasswordClicked;
-            glassPanel.Controls.Add(forgotPasswordButton);
+            contentPanel.Controls.Add(forgotPasswordButton);
 
             playButton = NewButton("ВОЙТИ", 42, 300, 316, 50, Color.FromArgb(48, 46, 41));
             LauncherTheme.StyleButton(playButton, LauncherTheme.Primary, LauncherTheme.PrimaryHover, LauncherTheme.PrimaryPressed, true);
             playButton.FlatAppearance.BorderColor = Color.FromArgb(125, 113, 83);
             playButton.FlatAppearance.BorderSize = 1;
             playButton.Click += PlayClicked;
-            glassPanel.Controls.Add(playButton);
+            contentPanel.Controls.Add(playButton);
             registerButton = NewButton("СОЗДАТЬ АККАУНТ", 42, 364, 154, 29, Color.Transparent);
             LauncherTheme.StyleTextAction(registerButton);
             registerButton.Click += RegisterClicked;
-            glassPanel.Controls.Add(registerButton);
+            contentPanel.Controls.Add(registerButton);
             directoryButton = NewButton("ПАПКА ИГРЫ", 204, 364, 154, 29, Color.Transparent);
             LauncherTheme.StyleTextAction(directoryButton);
             directoryButton.Click += DirectoryClicked;
-            glassPanel.Controls.Add(directoryButton);
+            contentPanel.Controls.Add(directoryButton);
 
             optionsButton = NewButton("НАСТРОИТЬ ИГРУ", 310, 541, 174, 34, Color.Transparent);
             LauncherTheme.StyleTextAction(optionsButton);
@@ -898,10 +898,10 @@ namespace TalreTo
                 // Arguments sent by the server take precedence over the configured ones. The
                 // "{login}" and "{token}" placeholders are replaced with values already quoted by
                 // QuoteArg.
-                string launchUrl = string.IsNullOrWhiteSpace(authenticatedGameArguments)
+                string argumentTemplate = string.IsNullOrWhiteSpace(authenticatedGameArguments)
                     ? (config.GameArguments ?? "")
                     : authenticatedGameArguments;
-                string arguments = launchUrl.Replace("{login}", QuoteArg(account.Login)).Replace("{token}",
+                string arguments = argumentTemplate.Replace("{login}", QuoteArg(account.Login)).Replace("{token}",
                     QuoteArg(authToken));
                 // Batch files get the whole argument string wrapped in quotes, with inner quotes
                 // doubled as cmd expects. Executables get inner quotes escaped with backslashes.
@@ -1549,7 +1549,7 @@ namespace TalreTo
                 if (!File.Exists(executable))
                     MessageBox.Show(this, "В папке игры отсутствует R2OptionRU.exe. Проверьте файлы игры или выберите правильную папку.",
                         "Настройки игры", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                else if (File.Exists(executable))
+                else
                     Process.Start(new ProcessStartInfo
                     {
                         FileName = executable,
